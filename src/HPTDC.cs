@@ -264,13 +264,14 @@ namespace TDC8HPTestFW46
                             info.bufferSize = (int)fValue;
                         }
                         // Stored after every field, so an exception partway through still leaves a
-                        // partly filled info to be returned.
+                        // partly filled info stored.
                         tdcInfo = info;
                     }
                 }
                 catch (Exception e)
                 {
                     Trace.Write(e);
+                    throw (new Exception("GetTDCInfo in HPTDCManager failed"));
                 }
                 return tdcInfo;
             }

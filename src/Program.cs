@@ -61,8 +61,7 @@ namespace TDC8HPTestFW46
             catch (Exception exc5)
             {
                 Trace.Write(exc5);
-                // This path returns without TDC8HPCleanUp, so Reconfigure and CleanUp are not
-                // called.
+                TDC8HPCleanUp(tdcManager);
                 return (0);
             }
             TDC8HPCleanUp(tdcManager);

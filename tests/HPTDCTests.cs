@@ -39,19 +39,19 @@ namespace TDC8HPTestFW46.Tests
         }
 
         [Fact]
-        public void GetTDCInfoDescribesEachBoardAndKeepsTheLastOnABadIndex()
+        public void GetTDCInfoDescribesEachBoardAndFailsOnABadIndex()
         {
             SetMachine("2", driverFolder);
             HPTDC.HPTDCManager manager = new HPTDC.HPTDCManager(x86DriverName, x64DriverName);
             manager.Init();
-            Assert.Null(manager.GetTDCInfo(2));
 
             HPTDC.HPTDCInfo board0 = manager.GetTDCInfo(0);
             HPTDC.HPTDCInfo board1 = manager.GetTDCInfo(1);
 
             Assert.Equal(new object[] { 0, 0, 1000, 0.025 }, new object[] { board0.index, board0.channelStart, board0.serialNumber, board0.resolution });
             Assert.Equal(new object[] { 1, 8, 1001, 0.025 }, new object[] { board1.index, board1.channelStart, board1.serialNumber, board1.resolution });
-            Assert.Same(board1, manager.GetTDCInfo(2));
+            Exception e = Assert.Throws<Exception>(() => manager.GetTDCInfo(2));
+            Assert.Equal("GetTDCInfo in HPTDCManager failed", e.Message);
         }
 
         [Fact]
