@@ -29,7 +29,7 @@ namespace TDC8HPTestFW46
             private object tdcManager;
             private Type typeManager;
             private HPTDCInfo tdcInfo;
-            private object tdcinfo;
+            private object driverInfo;
             private Type typeInfo;
             private Type[] assTypes;
 
@@ -174,7 +174,7 @@ namespace TDC8HPTestFW46
 
                 try
                 {
-                    tdcinfo = Activator.CreateInstance(typeInfo);
+                    driverInfo = Activator.CreateInstance(typeInfo);
                 }
                 catch (Exception e)
                 {
