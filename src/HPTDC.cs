@@ -112,7 +112,7 @@ namespace TDC8HPTestFW46
                 }
                 else
                 {
-                    throw (new Exception(dllPath + " not found")); ;
+                    throw (new Exception(dllPath + " not found"));
                 }
             }
 
@@ -184,7 +184,7 @@ namespace TDC8HPTestFW46
 
                 try
                 {
-                    object obj = typeManager.InvokeMember("GetTDCInfo", BindingFlags.InvokeMethod, null, tdcManager, new object[] { (int)TDCNumber });
+                    object obj = typeManager.InvokeMember("GetTDCInfo", BindingFlags.InvokeMethod, null, tdcManager, new object[] { TDCNumber });
                     // Driver fields with no match here are ignored; local fields the driver lacks
                     // keep their defaults.
                     FieldInfo[] fields = obj.GetType().GetFields();
